@@ -214,9 +214,9 @@ namespace RenveZa
                 if (waiting != request || IsDisposed || Disposing) return;
                 // Readings that could be made this time replace the earlier ones;
                 // if nothing at all could be read, the earlier set is kept.
-                if (report.Items.Any(delegate(HealthResult row) { return row.State == HealthState.Info || row.State == HealthState.Review; }))
+                if (report.Items.Any(delegate(HealthResult row) { return row.State == HealthState.Clear || row.State == HealthState.Review; }))
                 {
-                    // For example, if all six results come back neither Info nor Review, last
+                    // For example, if all six results come back neither Clear nor Review, last
                     // keeps the earlier report and Changed is not raised.
                     last = report;
                     if (Changed != null) Changed(report);

@@ -564,11 +564,11 @@ namespace RenveZa
             // font.
             processors[slot].Font = processorReading.Percent == null ? body : value;
 
-            // Only a memory result that is not limited, has state Good or Review and has a
+            // Only a memory result that is not limited, has state Clear or Review and has a
             // non-blank brief counts; anything else leaves `first` or `last` unchanged so the
             // check can be retried.
             if (result == null || result.Key != "memory" || result.Limited ||
-                (result.State != HealthState.Good && result.State != HealthState.Review) ||
+                (result.State != HealthState.Clear && result.State != HealthState.Review) ||
                 string.IsNullOrWhiteSpace(result.Brief))
             {
                 readings[slot].Text = "Memory unavailable";

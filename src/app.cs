@@ -236,8 +236,8 @@ namespace RenveZa
                 RenveZa.History.Mark mark;
                 switch (item.State)
                 {
-                    case HealthState.Review: mark = item.Limited ? RenveZa.History.Mark.ReviewLimited : RenveZa.History.Mark.Review; break;
-                    case HealthState.Clear: mark = item.Limited ? RenveZa.History.Mark.ClearLimited : RenveZa.History.Mark.Clear; break;
+                    case HealthState.Review: mark = item.Limited ? RenveZa.History.Mark.LimitedReview : RenveZa.History.Mark.Review; break;
+                    case HealthState.Clear: mark = item.Limited ? RenveZa.History.Mark.Incomplete : RenveZa.History.Mark.NoAlert; break;
                     case HealthState.Unknown: mark = RenveZa.History.Mark.Incomplete; break;
                     case HealthState.NotApplicable:
                         if (item.Limited) throw new ArgumentException("Conflicting battery coverage.");
