@@ -78,11 +78,16 @@ namespace RenveZa
         /// </summary>
         internal static void WriteText(string path, string text)
         {
+            WriteBytes(path, new UTF8Encoding(false).GetBytes(text));
+        }
+
+        internal static void WriteBytes(string path, byte[] data)
+        {
             string full = Path.GetFullPath(path);
             string temporary = Path.Combine(Path.GetDirectoryName(full), "." + Path.GetFileName(full) + "." + Guid.NewGuid().ToString("N") + ".tmp");
             try
             {
-                File.WriteAllText(temporary, text, new UTF8Encoding(false));
+                File.WriteAllBytes(temporary, data);
                 if (File.Exists(full)) File.Replace(temporary, full, null);
                 else File.Move(temporary, full);
             }

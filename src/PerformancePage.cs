@@ -588,7 +588,7 @@ namespace RenveZa
                 {
                     first = result;
                     beforeCpu = processorReading;
-                    // Review is the only state that counts as high memory here; Good is the other
+                    // Review is the only state that counts as high memory here; Clear is the other
                     // accepted state.
                     bool memoryHigh = result.State == HealthState.Review;
                     prompt.Text = processorReading.High && memoryHigh ? "2   CPU and memory use were both high"
