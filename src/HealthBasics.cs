@@ -4,6 +4,7 @@
  * a failed call leaves as an exception, which HealthScan turns into a gap.
  */
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
@@ -59,9 +60,15 @@ namespace RenveZa
 
         internal static HealthResult Storage(DateTimeOffset now)
         {
-            const string source = "Windows WMI / Win32_OperatingSystem, Win32_LogicalDisk";
             string system = DrivesInventory.Query(@"root\cimv2", "Win32_OperatingSystem", "SystemDrive").Select(r => r[0] as string).FirstOrDefault();
-            DrivesInventory.Volume drive = DrivesInventory.ReadVolumes().FirstOrDefault(v => system != null && system.StartsWith(v.Letter + ":", StringComparison.OrdinalIgnoreCase));
+            return StorageResult(system, DrivesInventory.ReadVolumes());
+        }
+
+        /// <summary>The Windows drive among the volumes: Review when it NeedsSpaceReview.</summary>
+        internal static HealthResult StorageResult(string systemDrive, IEnumerable<DrivesInventory.Volume> volumes)
+        {
+            const string source = "Windows WMI / Win32_OperatingSystem, Win32_LogicalDisk";
+            DrivesInventory.Volume drive = volumes.FirstOrDefault(v => systemDrive != null && systemDrive.StartsWith(v.Letter + ":", StringComparison.OrdinalIgnoreCase));
             if (drive == null || !drive.HasUsableCapacity)
                 return new HealthResult("storage", HealthState.Unknown, "Windows drive space unavailable",
                     "Windows did not report usable free space for the drive it runs from.",
@@ -78,11 +85,17 @@ namespace RenveZa
         internal static HealthResult Memory(DateTimeOffset now)
         {
             MemoryStatus status = ReadMemory();
-            bool high = status.Load >= 90;
+            return MemoryResult(status.Load, status.AvailablePhysical, status.TotalPhysical);
+        }
+
+        /// <summary>Review at a memory load of 90% or more.</summary>
+        internal static HealthResult MemoryResult(uint load, ulong available, ulong total)
+        {
+            bool high = load >= 90;
             Func<ulong, string> gib = bytes => (bytes / 1073741824.0).ToString(bytes < 10737418240UL ? "0.#" : "0", CultureInfo.CurrentCulture);
             return new HealthResult("memory", high ? HealthState.Review : HealthState.Clear,
-                gib(status.AvailablePhysical) + " of " + gib(status.TotalPhysical) + " GiB available",
-                status.Load.ToString(CultureInfo.CurrentCulture) + "% of the physical memory was in use at the time of the check. This is a single reading.",
+                gib(available) + " of " + gib(total) + " GiB available",
+                load.ToString(CultureInfo.CurrentCulture) + "% of the physical memory was in use at the time of the check. This is a single reading.",
                 high ? "Save your work and close apps you are not using. If the PC stays slow, use the slowdown guide."
                     : "If your PC slows down, check again while it feels slow.",
                 "Windows memory status", false);
@@ -90,21 +103,27 @@ namespace RenveZa
 
         internal static HealthResult Battery(DateTimeOffset now)
         {
-            const string source = "Windows power status";
             PowerStatus status = ReadPower();
-            if (status.BatteryFlag == NoBattery)
+            return BatteryResult(status.BatteryFlag, status.BatteryLifePercent, status.LineStatus);
+        }
+
+        /// <summary>No system battery is NotApplicable, an unknown status Unknown, and 20% or less while not charging Review.</summary>
+        internal static HealthResult BatteryResult(byte flag, byte percent, byte line)
+        {
+            const string source = "Windows power status";
+            if (flag == NoBattery)
                 return new HealthResult("battery", HealthState.NotApplicable, "No battery reported",
                     "Windows reports no system battery, as on a desktop PC. No charge reading is expected.",
                     "No action is needed on a PC without a battery.", source, false);
-            if (status.BatteryFlag == UnknownStatus || status.BatteryLifePercent > 100)
+            if (flag == UnknownStatus || percent > 100)
                 return new HealthResult("battery", HealthState.Unknown, "Battery status unknown",
                     "Windows could not tell the battery's charge level.",
                     "Check the battery icon in the taskbar. If it stays unknown, keep this summary for a technician.", source, false);
-            bool charging = (status.BatteryFlag & Charging) != 0;
-            bool low = status.BatteryLifePercent <= 20 && !charging;
+            bool charging = (flag & Charging) != 0;
+            bool low = percent <= 20 && !charging;
             return new HealthResult("battery", low ? HealthState.Review : HealthState.Clear,
-                status.BatteryLifePercent + "% charged" + (charging ? ", charging" : status.LineStatus == 1 ? ", plugged in" : ", on battery"),
-                "The battery was at " + status.BatteryLifePercent + "%" + (charging ? " and charging." : " and not charging.") + " This is a single reading.",
+                percent + "% charged" + (charging ? ", charging" : line == 1 ? ", plugged in" : ", on battery"),
+                "The battery was at " + percent + "%" + (charging ? " and charging." : " and not charging.") + " This is a single reading.",
                 low ? "Plug in the charger soon and save your work." : "No action is needed for the battery now.", source, false);
         }
     }
