@@ -23,6 +23,7 @@ namespace RenveZa
             Size = new Size(720, 560); MinimumSize = new Size(480, 380); BackColor = HomeStyle.Paper; ForeColor = HomeStyle.Ink;
             ShowInTaskbar = false; MinimizeBox = false; Font = SystemFonts.MessageBoxFont;
             var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, Padding = new Padding(12) };
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
             layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
@@ -36,13 +37,17 @@ namespace RenveZa
                 text.AppendLine("----- " + file.Key + " -----").AppendLine(file.Value.Replace("\r\n", "\n").Replace("\n", Environment.NewLine)).AppendLine();
             }
             preview.Text = text.ToString();
-            layout.Controls.Add(HomeStyle.Label((handoff.Example ? "Fictional example. " : "") + "The ZIP will contain " + string.Join(" and ", names)
-                + ". Nothing is sent anywhere: you choose where to save it and whom to give it to.", HomeStyle.Small, HomeStyle.Ink), 0, 0);
+            Label intro = HomeStyle.Label((handoff.Example ? "Fictional example. " : "") + "The ZIP will contain " + string.Join(" and ", names)
+                + ". Nothing is sent anywhere: you choose where to save it and whom to give it to.", HomeStyle.Small, HomeStyle.Ink);
+            intro.AutoSize = true; intro.Dock = DockStyle.Fill; intro.Margin = new Padding(3, 3, 3, 8);
+            layout.Controls.Add(intro, 0, 0);
             layout.Controls.Add(preview, 0, 1);
             layout.Controls.Add(status, 0, 2);
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
             Button save = HomeStyle.Action("handoffSave", "Save ZIP...", true), close = HomeStyle.Action("handoffClose", "Close", false);
+            foreach (Button b in new[] { save, close }) { b.AutoSize = true; b.Padding = new Padding(10, 4, 10, 4); }
             close.DialogResult = DialogResult.Cancel; CancelButton = close;
+            Shown += delegate { save.Focus(); };
             save.Click += (s, e) => Save();
             buttons.Controls.Add(close); buttons.Controls.Add(save);
             layout.Controls.Add(buttons, 0, 3);

@@ -27,6 +27,7 @@ namespace RenveZa
             BackColor = HomeStyle.Paper; ForeColor = HomeStyle.Ink; StartPosition = FormStartPosition.CenterParent;
             ClientSize = new Size(640, 500); MinimumSize = new Size(480, 400); MinimizeBox = false; ShowInTaskbar = false;
             var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, Padding = new Padding(18) };
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             for (int i = 0; i < 5; i++) layout.RowStyles.Add(i == 3 ? new RowStyle(SizeType.Percent, 100F) : new RowStyle(SizeType.AutoSize));
             Label intro = HomeStyle.Label("Save this check as a file on this PC, or compare it with a check you saved within the last 30 days. The file holds only the six results.",
                 HomeStyle.Small, HomeStyle.Sub);
