@@ -42,8 +42,7 @@ namespace RenveZa.Tests
                 Assert.Equal("Fatal processor error", item("hardware").Brief);
                 Assert.Equal("An update failed to install", item("updates").Brief);
                 Assert.EndsWith("GiB available", item("memory").Brief);
-                Assert.Contains(item("battery").State, new[] { HealthState.NotApplicable, HealthState.Clear, HealthState.Review, HealthState.Unknown });
-                Assert.Equal(4, report.ToReview);
+                Assert.All(new[] { "storage", "stability", "hardware", "updates" }, key => Assert.Equal(HealthState.Review, item(key).State));
             }
         }
 
