@@ -62,6 +62,33 @@ namespace RenveZa.Tests
         }
 
         [Fact]
+        public void LateCrashFilesAreReadOnlyWithoutStartupOrCrashRecordsAndListedEarliestFirst()
+        {
+            Func<string, int, Check> check = (source, minute) => new Check { source = source, status = "ok", events = {
+                new Observation { type = "dump", timeUtc = Incident.AddMinutes(minute).UtcDateTime.ToString("o"), @ref = minute } } };
+            var live = new Snapshot { origin = "live", checks = { check("AppCrash", 1) } };
+            var crashed = new Snapshot { origin = "live", checks = { check("KernelPower", 1) } };
+            RestartReview none = RestartReview.Check(Incident, Incident.AddHours(2), (from, to) => new RestartReview.Row[0]);
+            Func<DateTimeOffset, DateTimeOffset, Check> dumps = (from, to) => {
+                Check later = check("DumpMetadata", 40);
+                later.events.Add(check("DumpMetadata", 15).events[0]);
+                return later;
+            };
+            Assert.Null(LateDumpReview.Find(live, "My PC froze", Incident, Review(new RestartReview.Row(12, Incident.AddMinutes(10), null, null)), dumps));
+            Assert.Null(LateDumpReview.Find(crashed, "My PC froze", Incident, none, dumps));
+
+            LateDumpReview found = LateDumpReview.Find(live, "My PC froze", Incident, none, dumps);
+            Func<int, int> line = minute => found.Text.IndexOf(Incident.AddMinutes(minute).ToLocalTime()
+                .ToString("MMM d, yyyy h:mm:ss tt 'UTC'zzz", System.Globalization.CultureInfo.InvariantCulture), StringComparison.Ordinal);
+            Assert.True(found.HasTimes);
+            Assert.InRange(line(15), 0, line(40) - 1);
+            Assert.EndsWith(" Later timestamps could not be checked completely.",
+                LateDumpReview.Find(live, "My PC froze", Incident, none, (from, to) => { throw new UnauthorizedAccessException(); }).Text);
+            Assert.EndsWith(" No later timestamp was found in the locations checked. A freeze can leave no crash file.",
+                LateDumpReview.Find(live, "My PC froze", Incident, none, (from, to) => new Check { source = "DumpMetadata", status = "empty" }).Text);
+        }
+
+        [Fact]
         public void PreviousShutdownRefusesUnusableValues()
         {
             var zone = TimeZoneInfo.CreateCustomTimeZone("Test", TimeSpan.FromHours(1), "Test", "Test", "Test", new[] {
