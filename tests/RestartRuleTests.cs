@@ -61,19 +61,22 @@ namespace RenveZa.Tests
             Assert.Contains("Startups 1, clean shutdowns 0, unexpected shutdowns 0.", range.EvidenceText());
         }
 
+        /// <summary>A source's records, one for each minute after the incident.</summary>
+        private static Check Records(string source, params int[] minutes)
+        {
+            var check = new Check { source = source, status = "ok" };
+            foreach (int minute in minutes)
+                check.events.Add(new Observation { type = "dump", timeUtc = Incident.AddMinutes(minute).UtcDateTime.ToString("o"), @ref = minute });
+            return check;
+        }
+
         [Fact]
         public void LateCrashFilesAreReadOnlyWithoutStartupOrCrashRecordsAndListedEarliestFirst()
         {
-            Func<string, int, Check> check = (source, minute) => new Check { source = source, status = "ok", events = {
-                new Observation { type = "dump", timeUtc = Incident.AddMinutes(minute).UtcDateTime.ToString("o"), @ref = minute } } };
-            var live = new Snapshot { origin = "live", checks = { check("AppCrash", 1) } };
-            var crashed = new Snapshot { origin = "live", checks = { check("KernelPower", 1) } };
+            var live = new Snapshot { origin = "live", checks = { Records("AppCrash", 1) } };
+            var crashed = new Snapshot { origin = "live", checks = { Records("KernelPower", 1) } };
             RestartReview none = RestartReview.Check(Incident, Incident.AddHours(2), (from, to) => new RestartReview.Row[0]);
-            Func<DateTimeOffset, DateTimeOffset, Check> dumps = (from, to) => {
-                Check later = check("DumpMetadata", 40);
-                later.events.Add(check("DumpMetadata", 15).events[0]);
-                return later;
-            };
+            Func<DateTimeOffset, DateTimeOffset, Check> dumps = (from, to) => Records("DumpMetadata", 40, 15);
             Assert.Null(LateDumpReview.Find(live, "My PC froze", Incident, Review(new RestartReview.Row(12, Incident.AddMinutes(10), null, null)), dumps));
             Assert.Null(LateDumpReview.Find(crashed, "My PC froze", Incident, none, dumps));
 
