@@ -451,7 +451,7 @@ namespace RenveZa
             prompt.Text = "1   Start with the slowdown";
             advice.Text = "Slow after you sign in? Choose Review startup apps. For a task that feels slow now, keep it running and choose Check now.";
             check.Text = "Check now";
-            check.Enabled = true;
+            check.Enabled = showPrograms.Enabled = true;
             // Reset stays off until there is something to discard.
             reset.Enabled = false;
             ClearResponse();
