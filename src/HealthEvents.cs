@@ -10,13 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO.Compression;
 using System.Linq;
-using System.Management;
-using System.Security.Principal;
-using System.Web.Script;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace RenveZa
 {

@@ -5,7 +5,6 @@
  */
 using System;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;

@@ -5,7 +5,6 @@
  * twice. The incident page hides and disables it itself.
  */
 using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 namespace RenveZa

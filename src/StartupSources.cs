@@ -8,17 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.MemoryMappedFiles;
-using System.Linq;
-using System.Management;
-using System.Security.Principal;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using System.Diagnostics.Eventing.Reader;
-using System.Web.Script.Serialization;
-using System.Drawing.Drawing2D;
-using System.Web;
 using IO = System.IO;
 
 

@@ -9,7 +9,6 @@
  * request was cancelled or replaced is ignored.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Threading;

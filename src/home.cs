@@ -7,16 +7,10 @@
  * by visibility inside one content panel.
  */
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Management;
-using System.Security;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
-using System.Security.Cryptography;
 
 namespace RenveZa
 {
