@@ -79,8 +79,7 @@ namespace RenveZa
             layout.Dock = DockStyle.Top; layout.AutoSize = true; layout.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             layout.ColumnCount = 1; layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             layout.Padding = new Padding(26, 14, 26, 18); Controls.Add(layout);
-            Label title = new Label(){Name="driveTitle", Text="Drives and storage", Font=HomeStyle.Head};
-            AddText(title);
+            AddText(new Label(){Name="driveTitle", Text="Drives and storage", Font=HomeStyle.Head});
             AddText(new Label(){Name="drivePrivacy", Font=HomeStyle.Small, ForeColor=HomeStyle.Sub, Text="This guide uses disk IDs on this PC to match drive letters to SSDs or hard drives. The IDs stay out of reports and history."});
             summary.Name = "driveOverview"; summary.Text = "Choose a drive to check its free space. This guide makes no changes."; AddText(summary);
             SetUpGrid(); AddRow(grid);

@@ -40,8 +40,8 @@ namespace RenveZa {
             if (b.Kernel < a.Kernel || b.User < a.User || b.Idle < a.Idle) {
                 return Gap("(counters reset)");
             }
-            decimal busyKernel = (decimal)(b.Kernel - a.Kernel),
-                idle = (decimal)(b.Idle - a.Idle), total = busyKernel + (decimal)
+            decimal busyKernel = b.Kernel - a.Kernel,
+                idle = b.Idle - a.Idle, total = busyKernel +
                 (b.User - a.User);
             // Kernel ticks already include idle ticks on Windows, so dividing by
             // their sum would double-count idle. Keep the denominator equal to
@@ -86,7 +86,7 @@ namespace RenveZa {
         /// against the Stopwatch's own elapsed time rather than trusting an
         /// awaited Delay to end exactly two seconds later.</summary>
         internal static async Task<CpuReading> Sample(
-            System.Threading.CancellationToken cancel) {
+            CancellationToken cancel) {
             cancel.ThrowIfCancellationRequested();
             if (GetActiveProcessorGroupCount() != 1) {
                 return CpuReading.Gap("(processor groups)");

@@ -366,7 +366,7 @@ namespace RenveZa {
             // Totals of 1 GiB or more show in GiB with up to two decimals in the current culture;
             // two modules of 8589934592 bytes give "16 GiB". Smaller totals show whole MiB, such
             // as "512 MiB".
-            return total >= 1073741824 ? ((decimal)total / 1073741824m)
+            return total >= 1073741824 ? (total / 1073741824m)
                 .ToString("0.##", CultureInfo.CurrentCulture) + " GiB"
                 : (total >> 20) + " MiB";
         }

@@ -329,7 +329,7 @@ namespace RenveZa
             catch (Exception ex)
             {
                 // These exception kinds are rethrown rather than shown as a failed check.
-                if (ex is OutOfMemoryException || ex is System.Threading.ThreadAbortException ||
+                if (ex is OutOfMemoryException || ex is ThreadAbortException ||
                     ex is AccessViolationException) throw;
             }
             finally { request.Dispose(); }
@@ -497,7 +497,7 @@ namespace RenveZa
             catch (UnauthorizedAccessException) { return CpuReading.Gap("(access denied)"); }
             catch (Exception ex)
             {
-                if (ex is OutOfMemoryException || ex is System.Threading.ThreadAbortException ||
+                if (ex is OutOfMemoryException || ex is ThreadAbortException ||
                     ex is AccessViolationException) throw;
                 return CpuReading.Gap("(read failed)");
             }
@@ -542,7 +542,7 @@ namespace RenveZa
 			catch (UnauthorizedAccessException) { explanation = "Windows denied access to memory totals. Check Task Manager for a reading."; }
             catch (Exception ex)
             {
-                if (ex is OutOfMemoryException || ex is System.Threading.ThreadAbortException ||
+                if (ex is OutOfMemoryException || ex is ThreadAbortException ||
                     ex is AccessViolationException) throw;
             }
             // Awaited only after the memory sample; `CaptureCpu` turns ordinary failures into gap

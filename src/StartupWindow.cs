@@ -308,7 +308,7 @@ namespace RenveZa
             // block disposes the token source however the call ends.
             try { result = await read(current.Token); }
             catch (OperationCanceledException) { }
-            catch (Exception error) { if (error is OutOfMemoryException || error is System.Threading.ThreadAbortException || error is AccessViolationException) throw; }
+            catch (Exception error) { if (error is OutOfMemoryException || error is ThreadAbortException || error is AccessViolationException) throw; }
             finally { current.Dispose(); }
             // If this read was cancelled or replaced while it was awaited, or the form is being
             // torn down, nothing is shown.

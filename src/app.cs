@@ -187,7 +187,7 @@ namespace RenveZa
                     return new LateDumpReview(window +
                         " No later timestamp was found in the locations checked. A freeze can leave no crash file.");
                 if ((later.status != "ok" && later.status != "partial") || later.events.Count == 0) return fallback;
-                var times = new System.Collections.Generic.SortedSet<DateTimeOffset>();
+                var times = new SortedSet<DateTimeOffset>();
                 // A single non-dump item, unparsable time or out-of-window stamp rejects the whole
                 // batch instead of being skipped. The sorted set removes duplicates and keeps
                 // ascending order, so Take(3) shows the earliest three.

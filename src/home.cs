@@ -305,7 +305,7 @@ namespace RenveZa
             { if (incident == null) incident = new IncidentPage();
               // A time from the results is passed only when the guide was opened from them. In
               // that case check is already set, because only its Guide event passes true.
-              incident.OfferEventTime(returnToResults ? (DateTimeOffset?)check.SelectedEvent : null);
+              incident.OfferEventTime(returnToResults ? check.SelectedEvent : null);
               incident.Name = "incidentPage"; target = incident; }
             else if (key == "fictional") { if (fictionalCase == null) fictionalCase = new IncidentPage(true) { Name = "fictionalCasePage" }; target = fictionalCase; }
             else throw new ArgumentException("Unknown guide.");
