@@ -735,7 +735,7 @@ namespace RenveZa
             // Holds the first limitation word, and later limitations don't replace it.
             string limited = null;
             bool sawRoot = false;
-            int checked_ = 0;
+            int visited = 0;
             Stopwatch clock = Stopwatch.StartNew();
 
             string[] roots = new[] { "MEMORY.DMP", "Minidump" };
@@ -760,7 +760,7 @@ namespace RenveZa
                         : new[] { new FileInfo(candidate) }) {
                         // The counter spans both roots, so MEMORY.DMP uses one of the 500 slots.
                         // The 501st entry ends the scan of that root.
-                        if (++checked_ > MaxDumpEntries) {
+                        if (++visited > MaxDumpEntries) {
                             limited = limited ?? "partial";
                             AddOnce(notes, "The dump metadata limit was reached.");
                             break;
@@ -906,7 +906,7 @@ namespace RenveZa
                 IgnoreComments = true,
                 IgnoreProcessingInstructions = true
             };
-            int checked_ = 0;
+            int recordCount = 0;
             bool anyEvent = false;
             Stopwatch clock = Stopwatch.StartNew();
 
@@ -956,7 +956,7 @@ namespace RenveZa
                             }
 
                             // The 20,001st record throws.
-                            if (++checked_ > XmlRecordLimit) {
+                            if (++recordCount > XmlRecordLimit) {
                                 throw new InvalidDataException(
                                     "Limit the XML export to 20,000 event records.");
                             }

@@ -40,13 +40,13 @@ namespace RenveZa {
             if (b.Kernel < a.Kernel || b.User < a.User || b.Idle < a.Idle) {
                 return Gap("(counters reset)");
             }
-            decimal busyKernel = b.Kernel - a.Kernel,
-                idle = b.Idle - a.Idle, total = busyKernel +
+            decimal kernel = b.Kernel - a.Kernel,
+                idle = b.Idle - a.Idle, total = kernel +
                 (b.User - a.User);
             // Kernel ticks already include idle ticks on Windows, so dividing by
             // their sum would double-count idle. Keep the denominator equal to
             // kernel plus user.
-            if (total == 0 || idle > busyKernel) return Gap("(invalid counters)");
+            if (total == 0 || idle > kernel) return Gap("(invalid counters)");
             // The busy share is total minus idle, divided by total and floored. Example: kernel
             // rose 1000 (600 of it idle) and user rose 200, so total is 1200 and busy is 600,
             // which gives "50% CPU over 2.0 s".

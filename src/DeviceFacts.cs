@@ -463,10 +463,10 @@ namespace RenveZa {
             }
             // Column 0 is DesignCapacity and column 1 is FullChargeCapacity, following the Battery
             // source's property order.
-            uint fullCapacity = Number(catalogued.At(0, 0));
+            uint reportedDesign = Number(catalogued.At(0, 0));
             uint reportedFull = Number(catalogued.At(0, 1));
-            if (Known(fullCapacity) && Known(reportedFull)) {
-                return Compare(fullCapacity, reportedFull, BatteryOrigin);
+            if (Known(reportedDesign) && Known(reportedFull)) {
+                return Compare(reportedDesign, reportedFull, BatteryOrigin);
             }
 
             Readings design = new Readings(Source.Design, fetch, token);
@@ -506,7 +506,7 @@ namespace RenveZa {
             uint driverFull = Number(full.At(0, 2));
             // Known Win32_Battery values act as a cross-check: a design or full figure that
             // differs from the driver's makes the whole comparison a gap.
-            if ((Known(fullCapacity) && fullCapacity != designCapacity) ||
+            if ((Known(reportedDesign) && reportedDesign != designCapacity) ||
                     (Known(reportedFull) && reportedFull != driverFull)) {
                 return Gap("The battery readings disagree. Check again after Windows updates its " +
                     "estimates.", DriverOrigin);

@@ -197,14 +197,14 @@ namespace RenveZa
                 finding += " Latest stop error code 0x" + bug.LatestCode.Value.ToString("X8", CultureInfo.InvariantCulture) + ".";
             else if (bug.Seen > 0) finding += " The latest stop error has no usable code.";
             if (unclean.Seen > 0) finding += " A shutdown may be logged at the next start. Two entries can describe one incident.";
-            string modest = review ? "Compare these times with what you saw. Use the crash guide with the time of the original problem." :
+            string next = review ? "Compare these times with what you saw. Use the crash guide with the time of the original problem." :
                 limited ? "Use the crash guide for the specific time of a problem. A gap can hide an incident." :
                     "If it happens again, note the time and any code on screen for the crash guide.";
             // A usable stop code replaces whichever generic advice was chosen above.
             if (bug.LatestCode.HasValue)
-                modest = StopCodeGuide.Explain(bug.LatestCode) + " Use the crash guide to compare nearby records.";
+                next = StopCodeGuide.Explain(bug.LatestCode) + " Use the crash guide to compare nearby records.";
             // Incident is the later of the two latest times.
-            return new HealthResult("stability", State(review, limited), status, finding, modest,
+            return new HealthResult("stability", State(review, limited), status, finding, next,
                 "System log / 7 days / stop 1001, power 41", limited) { Incident = Latest(bug, unclean) };
         }
 
@@ -228,13 +228,13 @@ namespace RenveZa
                 if (hardware.PriorityTime != hardware.Latest) finding += " Review the event at " + hardware.PriorityTime.Value.ToString("MMM d, h:mm tt 'UTC'zzz", CultureInfo.CurrentCulture) + " first.";
                 finding += " " + HardwareGuide.Meaning(hardware.PriorityType);
             }
-            string modest = hardware.Seen > 0 ? HardwareGuide.Next(hardware.PriorityType) :
+            string next = hardware.Seen > 0 ? HardwareGuide.Next(hardware.PriorityType) :
                 display.Seen > 0 ? "Compare the time with any screen flicker or blackout. Use the crash guide if it happens again." :
                 limited ? "If a problem returns, record its exact time and what you saw." :
                 "No action based on these logs. This checks records only and cannot test individual parts.";
             // Incident prefers the priority hardware time and falls back to the latest display
             // recovery.
-            return new HealthResult("hardware", State(review, limited), status, finding, modest,
+            return new HealthResult("hardware", State(review, limited), status, finding, next,
                 "System log / 7 days / Display 4101, selected WHEA events", limited)
             { Incident = hardware.PriorityTime ?? display.Latest };
         }
@@ -270,10 +270,10 @@ namespace RenveZa
                     (storeFailures.Count == 0 ? "" : storeFailures.Count + " Microsoft Store app " + (storeFailures.Count == 1 ? "update" : "updates") + " didn't finish. " + (storeFailures.All(f => f.PackageBusy) ? "This often happens when the app is open. " : "")) +
                     (unknownFailures > 0 ? "Some failed updates could not be classified. " : "") +
                     (failure.Limited ? "Failure records: " + failure.Gaps + ". " : "") + (installed.Limited ? "Success records: " + installed.Gaps + ". " : "");
-            string modest = review ? "Find the failed item in Update history. Check whether that same update installed later. If it keeps failing, note the error code." :
+            string next = review ? "Find the failed item in Update history. Check whether that same update installed later. If it keeps failing, note the error code." :
                 storeFailures.Count > 0 ? "Check Downloads in Microsoft Store. Save your work before closing any app." :
                 "Open Windows Update in Settings to see whether anything is waiting.";
-            return new HealthResult("updates", State(review, limited), status, finding, modest,
+            return new HealthResult("updates", State(review, limited), status, finding, next,
                 "System log / 7 days / Windows Update 20 and 19", limited);
         }
 

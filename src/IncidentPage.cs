@@ -582,14 +582,14 @@ namespace RenveZa {
             if (snapshot.origin != "demo" && snapshot.origin != "live") throw new InvalidDataException("This view requires a live check or the built-in fictional example.");
             // The normalized copy feeds the guides, timeline and code lists. The assessment of the
             // original snapshot supplies the coverage counts and the checked window.
-            Snapshot v2 = Rules.Normalize(snapshot); Assessment assessment = Core.Assess(snapshot);
+            Snapshot normalized = Rules.Normalize(snapshot); Assessment assessment = Core.Assess(snapshot);
             var text = new StringBuilder();
             text.AppendLine((snapshot.origin == "demo" ? "Fictional example" : "Checked on this PC") + " | T's PC Assist").AppendLine();
-            BlueScreenReview blueScreen = account == "I saw a blue screen" ? BlueScreenReview.From(v2, incident) : null;
+            BlueScreenReview blueScreen = account == "I saw a blue screen" ? BlueScreenReview.From(normalized, incident) : null;
             text.AppendLine(blueScreen == null ? "What happened" : "What you reported");
             text.AppendLine(account + " (" + ClockStamp(incident) + ")").AppendLine();
             bool laterMatch = later != null && later.Match;
-            string priority = IncidentGuide.PriorityAction(v2);
+            string priority = IncidentGuide.PriorityAction(normalized);
             if (priority != null) text.AppendLine("Protect your files first").AppendLine(priority).AppendLine();
             if (laterMatch) text.AppendLine("Separate check for a delayed restart").AppendLine(later.Text).AppendLine();
             text.AppendLine(laterMatch ? "Original symptom window" : "What Windows recorded");
@@ -597,9 +597,9 @@ namespace RenveZa {
             // Startup text is built in its own builder and appended after the code guidance, but
             // its coverage warning goes right under the evidence heading. AppendStartup returns
             // true only when a startup record was found.
-            bool hasStartup = boot != null && AppendStartup(startup, snapshot.origin, boot.Value, bootCapture, v2, out startupWarning);
+            bool hasStartup = boot != null && AppendStartup(startup, snapshot.origin, boot.Value, bootCapture, normalized, out startupWarning);
             if (startupWarning != null) text.AppendLine(startupWarning);
-            List<IncidentTimeline> records = IncidentTimeline.ClosestBySource(v2, incident, account);
+            List<IncidentTimeline> records = IncidentTimeline.ClosestBySource(normalized, incident, account);
             // Maps each source to how many records it returned, for the "closest of N" wording and
             // the reference counts.
             Dictionary<string, int> available = assessment.coverage.ToDictionary(c => c.source, c => c.count);
@@ -636,14 +636,14 @@ namespace RenveZa {
                 // the grouped count, the reference and any stop code, then the relation note.
                 text.AppendLine(meaning + " (" + LocalStamp(entry.Time) + ", " + IncidentTimeline.Offset(entry.Time, incident) + grouped + entry.Reference + code + ")" + relation);
             }
-            Observation serious = IncidentGuide.MostSerious(v2);
+            Observation serious = IncidentGuide.MostSerious(normalized);
             // The most serious hardware type is added only when the timeline shows hardware
             // records of a different type, so it is not mentioned twice.
             if (serious != null && records.Any(e => e.Source == "WHEA" && e.Type != serious.type)) text.AppendLine("Also in this window: " + HardwareGuide.Label(serious.type) + " at " + LocalStamp(DateTimeOffset.Parse(serious.timeUtc, CultureInfo.InvariantCulture)) + ". " + HardwareGuide.Meaning(serious.type));
             // Codes come from stop-error and shutdown records with a positive code. Codes the
             // restart review already lists are skipped, and the rest are ordered by distance from
             // the incident before AppendCodeGuidance removes duplicates.
-            AppendCodeGuidance(text, v2.checks.Where(c => c.source == "BugCheck" || c.source == "KernelPower")
+            AppendCodeGuidance(text, normalized.checks.Where(c => c.source == "BugCheck" || c.source == "KernelPower")
                 .SelectMany(c => c.events).Where(e => e.code > 0 && (later == null || !later.Codes.Contains(e.code.Value)))
                 .OrderBy(e => (DateTimeOffset.Parse(e.timeUtc, CultureInfo.InvariantCulture) - incident).Duration()).Select(e => e.code.Value));
             if (records.Any(e => e.Source == "AppCrash" || e.Source == "AppHang")) text.AppendLine("App counts can include different programs. App names are not collected.");
@@ -701,7 +701,7 @@ namespace RenveZa {
                     var grouped = finding.evidence.Where(e => e.source == source).ToList();
                     // Only the heading wording depends on the source and the normalized schema
                     // version; the order of the evidence itself comes from the assessment.
-                    text.AppendFormat(source == "WHEA" && v2.schemaVersion == 2 ?
+                    text.AppendFormat(source == "WHEA" && normalized.schemaVersion == 2 ?
                         "{0} ({1} of {2} shown, most serious first)" : "{0} ({1} of {2} shown, newest first)",
                         SourceName(source), grouped.Count, available[source]).AppendLine();
                 foreach (Evidence evidence in grouped)
@@ -875,17 +875,17 @@ namespace RenveZa {
         /// giving the earliest-first timeline at the end.
         /// </summary>
         internal static string RangeSummary(Snapshot snapshot, string account, DateTimeOffset start, DateTimeOffset end) {
-            Snapshot v2 = Rules.Normalize(snapshot);
-            if (v2.origin != "live" || DateTimeOffset.Parse(v2.startUtc, CultureInfo.InvariantCulture) != start || DateTimeOffset.Parse(v2.endUtc, CultureInfo.InvariantCulture) != end ||
-                DateTimeOffset.Parse(v2.collectedUtc, CultureInfo.InvariantCulture) < end) throw new InvalidDataException("The checked period does not match the selected range.");
+            Snapshot normalized = Rules.Normalize(snapshot);
+            if (normalized.origin != "live" || DateTimeOffset.Parse(normalized.startUtc, CultureInfo.InvariantCulture) != start || DateTimeOffset.Parse(normalized.endUtc, CultureInfo.InvariantCulture) != end ||
+                DateTimeOffset.Parse(normalized.collectedUtc, CultureInfo.InvariantCulture) < end) throw new InvalidDataException("The checked period does not match the selected range.");
             List<Coverage> coverage = Core.Assess(snapshot).coverage;
             List<Coverage> incomplete = coverage.Where(c => c.status != "ok" && c.status != "empty").ToList();
-            var records = v2.checks.SelectMany(c => c.events.Select(e => new {
+            var records = normalized.checks.SelectMany(c => c.events.Select(e => new {
                 Source = c.source, Time = DateTimeOffset.Parse(e.timeUtc, CultureInfo.InvariantCulture),
                 Id = e.@ref, Code = e.code, Type = e.type
             })).OrderBy(e => e.Time).ThenBy(e => e.Id).ThenBy(e => e.Source, StringComparer.Ordinal).ToList();
             var text = new StringBuilder().AppendLine(CaseHandoff.RangeHeading(account, start, end)).AppendLine();
-            string priority = IncidentGuide.PriorityAction(v2);
+            string priority = IncidentGuide.PriorityAction(normalized);
             if (priority != null) text.AppendLine("Protect your files first").AppendLine(priority).AppendLine();
             if (incomplete.Count > 0) {
                 text.AppendFormat("Limited review. {0} of {1} checks completed.",
@@ -993,11 +993,11 @@ namespace RenveZa {
             IncidentTimeline lead = meaningful[0];
             List<IncidentTimeline> tied = meaningful.Where(e => Math.Abs(e.Distance - lead.Distance) < TimeSpan.FromMinutes(1).Ticks).ToList();
             if (tied.Count > 1) {
-                List<IncidentTimeline> forSelected = tied.Where(e => IncidentTimeline.FitsSymptom(e.Source, symptom)).ToList();
-                if (forSelected.Count != 1 && tied.Any(e => e.Source == "AppCrash") && tied.Any(e => e.Source == "AppHang"))
+                List<IncidentTimeline> fitting = tied.Where(e => IncidentTimeline.FitsSymptom(e.Source, symptom)).ToList();
+                if (fitting.Count != 1 && tied.Any(e => e.Source == "AppCrash") && tied.Any(e => e.Source == "AppHang"))
                     return "Several kinds of records are close to the reported time. Compare the app names in View reliability history. A crash and a hang can involve different programs. Timing alone cannot identify the cause.";
-                if (forSelected.Count != 1) return "Several kinds of records are close to the reported time. Compare what you saw with the timestamps and keep this summary for a technician. Timing alone cannot identify the cause.";
-                lead = forSelected[0]; return "Several kinds of records are close to the reported time. Timing alone cannot identify the cause. " + NextStep(lead, gaps);
+                if (fitting.Count != 1) return "Several kinds of records are close to the reported time. Compare what you saw with the timestamps and keep this summary for a technician. Timing alone cannot identify the cause.";
+                lead = fitting[0]; return "Several kinds of records are close to the reported time. Timing alone cannot identify the cause. " + NextStep(lead, gaps);
             }
             return "Timing alone cannot identify the cause. " + NextStep(lead, gaps);
         }
@@ -1030,12 +1030,12 @@ namespace RenveZa {
             string label = startupCheck.count == 1 ? "One matching startup record" : "Closest of " + startupCheck.count.ToString(CultureInfo.InvariantCulture) + " matching startup records";
             text.AppendLine(label + ": " + LocalStamp(recorded) + " (" + IncidentTimeline.Offset(recorded, boot) + ", relative to startup).");
             if (nearest.code > 0 && !onset.checks.SelectMany(c => c.events).Any(e => e.code == nearest.code)) text.AppendLine("Startup code only. " + StopCodeGuide.Explain(nearest.code));
-            Check onsetChecks = onset.checks.Single(c => c.source == "KernelPower");
+            Check onsetCheck = onset.checks.Single(c => c.source == "KernelPower");
             // A record with the same time and record number in the symptom window is the same
             // shutdown seen twice.
-            if (onsetChecks.events.Any(e => e.timeUtc == nearest.timeUtc && e.@ref == nearest.@ref)) {
+            if (onsetCheck.events.Any(e => e.timeUtc == nearest.timeUtc && e.@ref == nearest.@ref)) {
                 text.AppendLine("The same record is also in the symptom window. It describes one shutdown.");
-                if (onsetChecks.events.Take(3).Any(e => e.timeUtc == nearest.timeUtc && e.@ref == nearest.@ref)) return true;
+                if (onsetCheck.events.Take(3).Any(e => e.timeUtc == nearest.timeUtc && e.@ref == nearest.@ref)) return true;
             }
             text.AppendLine("KernelPower  " + nearest.timeUtc + (nearest.@ref == null ? "" : "  Record " + nearest.@ref.Value.ToString(CultureInfo.InvariantCulture)) + (nearest.code == null ? "" : "  Stop code " + IncidentTimeline.StopCode(nearest.code.Value)));
             return true;

@@ -28,7 +28,7 @@ namespace RenveZa
         private readonly Button clear = ButtonFor("startupClear", "Clear list", false);
         private readonly ComboBox apps = Choice("startupNames", "Optional startup name");
         private readonly ComboBox impact = Choice("startupImpact", "Status and startup impact in Task Manager");
-        private readonly ComboBox kind = Choice("startupRole", "Do you need this app at sign-in?");
+        private readonly ComboBox role = Choice("startupRole", "Do you need this app at sign-in?");
         private readonly Label status = TextBlock("startupStatus", "", false);
         private readonly Label source = TextBlock("startupSource", "", false);
         private readonly Label headline = TextBlock("startupHeading", "", true);
@@ -115,8 +115,8 @@ namespace RenveZa
             apps.SelectedIndexChanged += delegate { if (!filling) ResetChoices(); };
             // A new status answer sends the role back to its prompt, because the role question is
             // enabled only for the high-impact answer.
-            impact.SelectedIndexChanged += delegate { if (filling) return; kind.SelectedIndex = 0; UpdateAdvice(); };
-            kind.SelectedIndexChanged += delegate { if (!filling) UpdateAdvice(); };
+            impact.SelectedIndexChanged += delegate { if (filling) return; role.SelectedIndex = 0; UpdateAdvice(); };
+            role.SelectedIndexChanged += delegate { if (!filling) UpdateAdvice(); };
             first.TextChanged += CompareTimes;
             second.TextChanged += CompareTimes;
             // Minimizing or hiding the window drops any names that were read. The disposal checks
@@ -163,10 +163,10 @@ namespace RenveZa
             // Each answer's position is the value that UpdateAdvice casts to StartupReview.Impact,
             // so reordering these strings changes what Decide receives; index 0 is the prompt.
             impact.Items.AddRange(new object[] { "Choose status and impact", "Enabled, high impact", "Enabled, medium or low impact", "Enabled, impact not measured", "Disabled", "I can't match this entry" });
-            Add(content, Question("What is it used for?", kind));
+            Add(content, Question("What is it used for?", role));
             // As with impact, the item index is cast to StartupReview.Role, so the order of these
             // strings is part of the contract with Decide.
-            kind.Items.AddRange(new object[] { "Choose the app's role", "Required, protective or work software", "I'm not sure", "An optional personal app I can open later" });
+            role.Items.AddRange(new object[] { "Choose the app's role", "Required, protective or work software", "I'm not sure", "An optional personal app I can open later" });
             TableLayoutPanel card = Stack(Color.FromArgb(232, 248, 241), new Padding(12, 6, 12, 9));
             card.Margin = new Padding(0, 10, 0, 0);
             Add(card, headline);
@@ -211,7 +211,7 @@ namespace RenveZa
         {
             filling = true;
             impact.SelectedIndex = 0;
-            kind.SelectedIndex = 0;
+            role.SelectedIndex = 0;
             filling = false;
             UpdateAdvice();
         }
@@ -232,8 +232,8 @@ namespace RenveZa
             impact.Enabled = request == null && !duplicate;
             // The role question only applies to a high-impact answer, so it stays disabled for
             // every other answer.
-            kind.Enabled = impact.Enabled && selected == StartupReview.Impact.High;
-            StartupReview.Advice advice = StartupReview.Decide(selected, (StartupReview.Role)kind.SelectedIndex, duplicate);
+            role.Enabled = impact.Enabled && selected == StartupReview.Impact.High;
+            StartupReview.Advice advice = StartupReview.Decide(selected, (StartupReview.Role)role.SelectedIndex, duplicate);
             headline.Text = advice.Heading;
             guidance.Text = advice.Next;
             // The accessible description follows Decide's CanTest flag, giving screen readers a

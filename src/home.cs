@@ -251,7 +251,7 @@ namespace RenveZa
             // Minimising the window clears the performance page's program list.
             Resize += delegate { if (WindowState == FormWindowState.Minimized && performance != null) performance.ClearPrograms(); };
             content.Controls.Add(landing);
-            landing.Navigate += delegate(Button key, string action) {
+            landing.Navigate += delegate(Button button, string action) {
                 if (action == "device" || action == "driveStatus")
                 {
                     // The device and drive windows are modal and disposed when closed. They do not
@@ -259,10 +259,10 @@ namespace RenveZa
                     using (Form window = action == "device" ? (Form)new DeviceWindow() : new DriveStatusWindow()) window.ShowDialog(this);
                     // The form may have been closed while the dialog was open, so focus is
                     // restored only if it still exists and the button can take focus.
-                    if (!IsDisposed && key.CanFocus) key.Focus();
+                    if (!IsDisposed && button.CanFocus) button.Focus();
                     return;
                 }
-                lastChoice = key;
+                lastChoice = button;
                 if (action == "check" || action == "sample" || action == "previous") OpenHealth(action);
                 else OpenGuide(action, false);
             };
