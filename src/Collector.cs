@@ -1125,7 +1125,7 @@ namespace RenveZa
             // The ID must be plain digits from 0 to 65535.
             if (!int.TryParse(item.EventId, NumberStyles.None,
                 CultureInfo.InvariantCulture, out id) || id > ushort.MaxValue) return false;
-            int spec = FindExportSource(item.Channel, item.Provider, id);
+            int index = FindExportSource(item.Channel, item.Provider, id);
             long record;
             DateTimeOffset when;
 
@@ -1133,8 +1133,8 @@ namespace RenveZa
             // record doesn't count as usable.
             if (!ReadExportTime(item.Timestamp, out when) || !long.TryParse(item.RecordId, NumberStyles.None,
                 CultureInfo.InvariantCulture, out record)) {
-                if (spec >= 0) {
-                    AddDetail(snapshot.checks[spec],
+                if (index >= 0) {
+                    AddDetail(snapshot.checks[index],
                         "Undated or unidentified records were omitted.");
                 }
 
@@ -1142,9 +1142,9 @@ namespace RenveZa
             }
 
             // Unmatched records and records outside the inclusive window still count as usable.
-            if (spec < 0 || when < start || when > end) return true;
+            if (index < 0 || when < start || when > end) return true;
 
-            Source source = Sources[spec];
+            Source source = Sources[index];
             // The stop code is taken from the field that matches the source type and is null for
             // other sources.
             Observation observation = new Observation {
@@ -1152,7 +1152,7 @@ namespace RenveZa
                 code = source.Type == "bugcheck" ? ReadStopCode(item.WerCode)
                     : source.Type == "unclean" ? ReadStopCode(item.KernelCode) : (long?)null
             };
-            Check check = snapshot.checks[spec];
+            Check check = snapshot.checks[index];
 
             // WHEA rows are left uncapped for CaptureXml's SelectEvidence. Other sources keep the
             // newest 50 and add a note when a row is dropped.
